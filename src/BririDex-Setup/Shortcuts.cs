@@ -9,7 +9,10 @@ namespace NorleNia
         // evita dependencia de assembly externo.
         public static void Create(string lnk, string target, string workDir)
         {
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
+            Type t;
+            try { t = Type.GetTypeFromProgID("WScript.Shell"); }
+            // Mono nao ativa COM: usa o substituto (assembly WScript) achado pelo MONO_PATH.
+            catch (NotImplementedException) { t = Type.GetType("WScript.Shell, WScript", true); }
             object shell = Activator.CreateInstance(t);
             object link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             Type lt = link.GetType();
