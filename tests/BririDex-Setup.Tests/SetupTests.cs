@@ -260,5 +260,25 @@ namespace NorleNia.Tests
             Assert.Equal("Feche o BririDex antes de desinstalar.", messages[2]);
             Assert.True(File.Exists(Links[0]) && Directory.Exists(Dir) && Registry.CurrentUser.OpenSubKey(Config.UninstallKey) != null);
         }
+
+        [Fact]
+        public void Desinstalar_pergunta_e_so_remove_com_Sim()
+        {
+            Assert.Equal(0, Run("/auto", "/url=" + url));
+            Answer(DialogResult.No);
+            Run("/uninstall");
+            Assert.All(Links, l => Assert.True(File.Exists(l)));
+            Assert.NotNull(Registry.CurrentUser.OpenSubKey(Config.UninstallKey));
+
+            // o cmd.exe de stubs/ apaga a pasta depois que o desinstalador sai
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Answer(DialogResult.Yes, DialogResult.OK);
+            Run("/uninstall");
+            Assert.Equal("BririDex removido.", messages.Last());
+            Assert.All(Links, l => Assert.False(File.Exists(l)));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(Config.UninstallKey));
+            Assert.True(Directory.Exists(Dir));
+            WaitFor(() => !Directory.Exists(Dir));
+        }
     }
 }
