@@ -11,7 +11,7 @@ namespace NorleNia
         {
             Type t;
             try { t = Type.GetTypeFromProgID("WScript.Shell"); }
-            // Mono nao ativa COM: usa o substituto (assembly WScript) achado pelo MONO_PATH.
+            // Mono nao ativa COM: usa o substituto de stubs/ (assembly WScript).
             catch (NotImplementedException) { t = Type.GetType("WScript.Shell, WScript", true); }
             object shell = Activator.CreateInstance(t);
             object link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
