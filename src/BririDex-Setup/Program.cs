@@ -27,14 +27,13 @@ namespace NorleNia
                 if (File.Exists(lnk)) File.Delete(lnk);
             }
             Registry.CurrentUser.DeleteSubKeyTree(Config.UninstallKey, false);
+            MessageBox.Show("BririDex removido.", Config.AppName,
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
 
             // O proprio uninstaller esta na pasta — cmd apaga tudo depois que ele sai.
             Process.Start(new ProcessStartInfo("cmd.exe",
                 "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Config.InstallDir + "\"")
             { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
-
-            MessageBox.Show("BririDex removido.", Config.AppName,
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         [STAThread]

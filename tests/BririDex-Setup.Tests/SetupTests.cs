@@ -100,7 +100,8 @@ namespace NorleNia.Tests
                 while (f == null && !disposed)
                 {
                     Thread.Sleep(100);
-                    f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && which(x) && (seen == null || seen.Add(x)));
+                    try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && which(x) && (seen == null || seen.Add(x))); }
+                    catch (InvalidOperationException) {}   // a lista mudou enquanto era lida
                 }
                 f?.BeginInvoke(act, f);
             }) { IsBackground = true }.Start();
@@ -112,6 +113,8 @@ namespace NorleNia.Tests
             then?.Set();
         });
 
+        static string Text(Form box) => (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+
         // Responde, em ordem, as MessageBoxes que aparecerem, guardando o texto de cada uma.
         void Answer(params DialogResult[] answers)
         {
@@ -121,7 +124,7 @@ namespace NorleNia.Tests
             {
                 if (i < answers.Length) On(f => !(f is InstallForm), f =>
                 {
-                    messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+                    messages.Add(Text(f));
                     f.DialogResult = answers[i];
                     next(i + 1);
                 }, seen);
@@ -267,9 +270,13 @@ namespace NorleNia.Tests
 
             // o cmd.exe de stubs/ apaga a pasta depois que o desinstalador sai
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Answer(DialogResult.Yes, DialogResult.OK);
+            // e nao antes: a pasta segue la com a ultima mensagem aberta por 3 s
+            bool kept = false;
+            Answer(DialogResult.Yes);
+            On(f => !(f is InstallForm) && Text(f) == "BririDex removido.",
+                f => { Thread.Sleep(3000); kept = Directory.Exists(Dir); f.DialogResult = DialogResult.OK; });
             Run("/uninstall");
-            Assert.Equal("BririDex removido.", messages.Last());
+            Assert.True(kept);
             Assert.All(Links, l => Assert.False(File.Exists(l)));
             Assert.Null(Registry.CurrentUser.OpenSubKey(Config.UninstallKey));
             Assert.True(Directory.Exists(Dir));
