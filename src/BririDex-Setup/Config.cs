@@ -12,7 +12,7 @@ namespace NorleNia
         // O updater devolve a lista de arquivos + URL base
         // de onde baixar.
         public const string DefaultUpdaterUrl =
-            "http://updates.example/new/briridex/updater.php";
+            "https://updates.example/new/briridex/updater.php";
 
         public static string InstallDir
         {
