@@ -128,8 +128,8 @@ namespace NorleNia
 
         void Install(bool wantDesktop)
         {
-            foreach (Process p in Process.GetProcessesByName(
-                Path.GetFileNameWithoutExtension(Config.ExeName)))
+            if (Process.GetProcessesByName(
+                Path.GetFileNameWithoutExtension(Config.ExeName)).Length > 0)
                 throw new Exception("Feche o BririDex antes de instalar.");
 
             SetStatus("Consultando o servidor...", updaterUrl);
